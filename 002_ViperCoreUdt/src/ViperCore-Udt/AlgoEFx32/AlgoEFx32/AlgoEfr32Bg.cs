@@ -6,7 +6,6 @@ using AlgoBase;
 using AlgoFoundation;
 using AlgoPhy;
 using Newtonsoft.Json;
-using DataIO.Viper.DriverInterface.Device;
 using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
 
@@ -42,7 +41,7 @@ namespace AlgoSiuEFx32
 
             AlgoSiuEFx32Data = new AlgoEFx32Data(this);
 
-            JobBceProcessEnum = JobBceProcessErase.eEraseChip;
+            JobBceProcessEnum = JobBceProcessErase.EraseCheck;
 
             FootNotes = "This Version supports the Main Flash and the User ";
         }
@@ -138,18 +137,18 @@ namespace AlgoSiuEFx32
         {
             var queue = new Queue<DriverOperation>();
             var processId = Convert.ToInt32(JobProcessEnum);
-            if (type == ExecutionFlowType.EraseBased)
+            if (type == ExecutionFlowType.TypeFullFlow)
             {
                 // --------------------------- Erase flows -----------------------------
                 // IDCODE
-                queue.Enqueue(new DriverOperation(DriverOperationType.OpTypePre, this.PreRegionOperations[0]));
+                queue.Enqueue(new DriverOperation(DriverOperationType.RunVerb, this.PreRegionOperations[0]));
                 // Erase
                 var jobBceProcessId = Convert.ToInt32(JobBceProcessEnum);
                 if (jobBceProcessId == 4 ||
                     jobBceProcessId == 3 ||
                     jobBceProcessId == 1)
                 {
-                    queue.Enqueue(new DriverOperation(DriverOperationType.OpTypeErase, this.EraseOperation));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.Erase, this.EraseOperation));
                 }
 
                 // Main Flash
@@ -158,11 +157,11 @@ namespace AlgoSiuEFx32
                     switch (processId)
                     {
                         case 0:  // jobProcess.eProgramAndVerify
-                            queue.Enqueue(new DriverOperation(DriverOperationType.OpTypeWrite, null, new[] { 0 }));
-                            queue.Enqueue(new DriverOperation(DriverOperationType.OpTypeVerify, null, new[] { 0 }));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.StartRegion, null, new[] { 0 }));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.EndRegion, null, new[] { 0 }));
                             break;
                         case 1: // jobProcess.eVerify
-                            queue.Enqueue(new DriverOperation(DriverOperationType.OpTypeVerify, null, new[] { 0 }));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.EndRegion, null, new[] { 0 }));
                             break;
                     }
                 }
@@ -173,21 +172,21 @@ namespace AlgoSiuEFx32
                     switch (processId)
                     {
                         case 0:  // jobProcess.eProgramAndVerify
-                            queue.Enqueue(new DriverOperation(DriverOperationType.OpTypeWrite, null, new[] { 1 }));
-                            queue.Enqueue(new DriverOperation(DriverOperationType.OpTypeVerify, null, new[] { 1 }));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.StartRegion, null, new[] { 1 }));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.EndRegion, null, new[] { 1 }));
                             break;
                         case 1: // jobProcess.eVerify
-                            queue.Enqueue(new DriverOperation(DriverOperationType.OpTypeVerify, null, new[] { 1 }));
+                            queue.Enqueue(new DriverOperation(DriverOperationType.EndRegion, null, new[] { 1 }));
                             break;
                     }
                 }
             }
-            else if (type == ExecutionFlowType.Preoperation)
+            else if (type == ExecutionFlowType.TypeRegionsFlow)
             {
-                queue.Enqueue(new DriverOperation(DriverOperationType.OpTypePre, this.PreRegionOperations[0]));
+                queue.Enqueue(new DriverOperation(DriverOperationType.RunVerb, this.PreRegionOperations[0]));
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
-                    queue.Enqueue(new DriverOperation(DriverOperationType.OpTypePreRegion, null, enabledRegions));
+                    queue.Enqueue(new DriverOperation(DriverOperationType.AllEnabledRegions, null, enabledRegions));
                 }
                 else
                 {
