@@ -5,6 +5,7 @@ using AlgoFoundation;
 using AlgoPhy;
 using AlgoSiuEFx32;
 using DataIO.Viper.DriverInterface.Driver;
+using Efr32Example;
 using ViperExceptions;
 using Xunit;
 
@@ -18,9 +19,7 @@ namespace Efr32Drivers.Tests
         [InlineData(typeof(AlgoEfr32Mg21), ErrorCodes.NoRegionEnabled)]
         public void EachDriverQueuesTheFullAndTheRegionsFlow(Type driverType, ErrorCodes noRegionError)
         {
-            var driver = (AlgoEFx32)Activator.CreateInstance(driverType);
-            driver.FpgaApi = new VhdlMB3_V03Api();
-            driver.Init();
+            var driver = ProgrammerHost.Join((AlgoEFx32)Activator.CreateInstance(driverType), new VhdlMB3_V03Api());
             var queues = (IDriverOperationQueue)driver;
 
             Assert.Equal(new[] { "RunVerb ID Check", "Erase Chip Erase", "StartRegion 0", "EndRegion 0", "StartRegion 1", "EndRegion 1" },

@@ -5,6 +5,9 @@ namespace AlgoSiuEFx32
     /// </summary>
     public class DeviceIdentityStrings<T1, T2, T3>
     {
+        /// <summary>
+        /// Holds the three identity strings.
+        /// </summary>
         public DeviceIdentityStrings(T1 uniqueId, T2 eui48, T3 eui64)
         {
             UniqueId = uniqueId;
@@ -33,6 +36,9 @@ namespace AlgoSiuEFx32
     /// </summary>
     public class DeviceInfoEnvelope<T1, T2>
     {
+        /// <summary>
+        /// Wraps the device information with its format version.
+        /// </summary>
         public DeviceInfoEnvelope(T1 version, T2 data)
         {
             Version = version;
