@@ -90,13 +90,7 @@ namespace AlgoFoundation
         /// </summary>
         public AlgoVersioning(string version)
         {
-            Version = version;
         }
-
-        /// <summary>
-        /// The FPGA design version, e.g. "MB_3_V03".
-        /// </summary>
-        public string Version { get; }
     }
 }
 

@@ -133,16 +133,13 @@ namespace AlgoPhy
         private const UInt32 SwdDelay = 0x0E, SwdInit = 0x10, VerifyDma = 0x20, WriteDma = 0x21, ReadDma = 0x22;
 
         private byte[] _streamed = new byte[0];
+        private byte[] _byteCode;
 
         /// <summary>
         /// The chip in the socket; null for an empty socket.
         /// </summary>
         public SocketChip Socket { get; set; }
 
-        /// <summary>
-        /// The byte code the MicroBlaze runs; null until loaded.
-        /// </summary>
-        public byte[] ByteCode { get; private set; }
 
         /// <summary>
         /// The level of the MicroBlaze reset control.
@@ -162,7 +159,7 @@ namespace AlgoPhy
         /// </summary>
         public void LoadByteCode(byte[] byteCode)
         {
-            ByteCode = byteCode;
+            _byteCode = byteCode;
             Mailbox[Status] = ByteCodeStarted;
         }
 
@@ -191,7 +188,7 @@ namespace AlgoPhy
         public override void MBWriteMemory(UInt32 value, UInt32 address, bool flag = false)
         {
             base.MBWriteMemory(value, address, flag);
-            if (address != Command || ByteCode == null)
+            if (address != Command || _byteCode == null)
             {
                 return;
             }
