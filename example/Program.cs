@@ -56,7 +56,7 @@ namespace Efr32Example
                 Console.WriteLine($"Region {region.Name}: 0x{region.MemoryMapOffset:X8}, {region.Size} bytes, slices of {region.SliceSizeBytes}");
             }
             var queue = ((IDriverOperationQueue)driver).ConstructOperationQueue(ExecutionFlowType.TypeFullFlow, new[] { 0 });
-            Console.WriteLine($"Queue: {string.Join(", ", queue.Select(step => $"{step.Type} {step.Operation?.Name ?? string.Join(",", step.Regions)}"))}");
+            Console.WriteLine($"Queue: {string.Join(", ", queue.Select(Describe))}");
 
             try
             {
@@ -64,21 +64,18 @@ namespace Efr32Example
                 PrintRails("Power Up", fpga);
                 foreach (var step in queue)
                 {
-                    switch (step.Type)
+                    if (step.Operation != null)
                     {
-                        case DriverOperationType.StartRegion:
-                            var program = driver.MemoryRegions[step.Regions[0]];
-                            ProgrammerHost.Consume(program, image, fpga, ProgrammerHost.Operation<IConsumeDataV3>(program, "Program"));
-                            break;
-                        case DriverOperationType.EndRegion:
-                            var verify = driver.MemoryRegions[step.Regions[0]];
-                            ProgrammerHost.Consume(verify, image, fpga, ProgrammerHost.Operation<IConsumeDataV3>(verify, "Verify"));
-                            break;
-                        default:
-                            ((IRun)step.Operation).Run();
-                            break;
+                        ((IRun)step.Operation).Run();
                     }
-                    Console.WriteLine($"{step.Type} {step.Operation?.Name ?? string.Join(",", step.Regions)}: pass");
+                    else
+                    {
+                        // StartRegion programs the region, EndRegion verifies it
+                        var region = driver.MemoryRegions[step.Regions[0]];
+                        var operation = step.Type == DriverOperationType.StartRegion ? "Program" : "Verify";
+                        ProgrammerHost.Consume(region, image, fpga, ProgrammerHost.Operation<IConsumeDataV3>(region, operation));
+                    }
+                    Console.WriteLine($"{Describe(step)}: pass");
                 }
                 bool equal = ProgrammerHost.Read(mainFlash, image.Length).SequenceEqual(image);
                 Console.WriteLine($"Read back {mainFlash.Name}: {(equal ? "equals the image" : "differs from the image")}");
@@ -100,6 +97,11 @@ namespace Efr32Example
                 PrintRails("Power Down", fpga);
                 return 1;
             }
+        }
+
+        private static string Describe(DriverOperation step)
+        {
+            return $"{step.Type} {step.Operation?.Name ?? string.Join(",", step.Regions)}";
         }
 
         private static void PrintRails(string step, VhdlMB3Api fpga)
