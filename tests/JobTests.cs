@@ -1,6 +1,8 @@
 using System;
+using System.Linq;
 using AlgoFoundation;
 using AlgoSiuEFx32;
+using DataIO.Viper.DriverBase.Driver;
 using DataIO.Viper.DriverInterface.Driver;
 using Efr32Example;
 using ViperExceptions;
@@ -67,6 +69,13 @@ namespace Efr32Drivers.Tests
 
             Assert.Equal(image, ProgrammerHost.Read(region, imageLength));
             Assert.Equal(image[^1], bench.Chip.ReadByte((uint)(region.MemoryMapOffset + imageLength - 1)));
+
+            // one range read slice by slice: each slice comes from its own place
+            var read = ProgrammerHost.Operation<IProduceDataV3>(region, "Read");
+            var slices = new[] { new Slice(region, 0), new Slice(region, 1) };
+            read.BeginRange(region, 0);
+            Array.ForEach(slices, read.Read);
+            Assert.Equal(image[..(2 * (int)region.SliceSizeBytes)], slices[0].Data.Concat(slices[1].Data));
         }
 
         [Fact]
@@ -95,6 +104,10 @@ namespace Efr32Drivers.Tests
             Assert.True(design.SWD_CompareMemSet(0x20000000, 0x12345600, 0xFFFFFFFF));
             Assert.False(design.SWD_Read32(AlgoSwd.SwdCommand.SWD_DP_IDCODE_RD, ref word));
             Assert.Equal(0x6BA02477u, word);
+
+            // a failed read is a failed compare, whatever the data word holds
+            bench.Fpga.Socket = null;
+            Assert.True(design.SWD_Compare32(AlgoSwd.SwdCommand.SWD_DP_CTRLSTAT_RD, 0, AlgoSwd.SwdRegisterBits.SWD_DP_CTRLSTAT_CSYSDBGPWRUP_MSK));
         }
 
         internal static byte[] Image(int length)
@@ -108,6 +121,22 @@ namespace Efr32Drivers.Tests
         {
             var msc = bench.Driver.SiuEFx32Parameters.MscBaseAddress;
             return (bench.Chip.ReadWord(msc + 0x10), bench.Chip.ReadWord(msc + 0x14), bench.Chip.ReadWord(msc + 0x0C));
+        }
+
+        private class Slice : IMultiSlice
+        {
+            public Slice(MemoryRegionV4 region, long index)
+            {
+                SliceOffset = region.MemoryMapOffset / region.SliceSizeBytes + index;
+                Length = region.SliceSizeBytes;
+                Data = new byte[Length];
+            }
+
+            public long SliceOffset { get; }
+
+            public long Length { get; }
+
+            public byte[] Data { get; }
         }
     }
 }

@@ -122,7 +122,7 @@ namespace AlgoSwdDesignSiLabEFx32
             _api.MBWriteMemory(MbCommands.SWD_READ, MbRegister.MB_COMMAND_WORD);
             var status = WaitCommandExecution();
             if (status != 0x00)
-            { Logger.Info($"SWD_Compare32 - Failed :{status:X} - Send CMD:0x{reqPacket:X8}"); }
+            { Logger.Info($"SWD_Compare32 - Failed :{status:X} - Send CMD:0x{reqPacket:X8}"); return true; }
             var compare = _api.MBReadMemory(MbRegister.MB_DATA);
             if (debug)
             {

@@ -898,6 +898,7 @@ namespace AlgoSiuEFx32
                 {
                     throw new ViperExceptions.ViperException(ErrorCodes.Algorithm, response.ResponseString);
                 }
+                _readOffset += (uint)dataSlice.Length;
             }
 
             #endregion
