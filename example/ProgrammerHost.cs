@@ -126,7 +126,10 @@ namespace Efr32Example
             }
         }
 
-        private class MultiSlice : IMultiSlice
+        /// <summary>
+        /// A run of slices with their bytes.
+        /// </summary>
+        public class MultiSlice : IMultiSlice
         {
             public long SliceOffset { get; set; }
 

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using AlgoFoundation;
 using AlgoSiuEFx32;
-using DataIO.Viper.DriverBase.Driver;
 using DataIO.Viper.DriverInterface.Driver;
 using Efr32Example;
 using ViperExceptions;
@@ -72,7 +71,12 @@ namespace Efr32Drivers.Tests
 
             // one range read slice by slice: each slice comes from its own place
             var read = ProgrammerHost.Operation<IProduceDataV3>(region, "Read");
-            var slices = new[] { new Slice(region, 0), new Slice(region, 1) };
+            var slices = new[] { 0, 1 }.Select(i => new ProgrammerHost.MultiSlice
+            {
+                SliceOffset = region.MemoryMapOffset / region.SliceSizeBytes + i,
+                Length = region.SliceSizeBytes,
+                Data = new byte[region.SliceSizeBytes]
+            }).ToArray();
             read.BeginRange(region, 0);
             Array.ForEach(slices, read.Read);
             Assert.Equal(image[..(2 * (int)region.SliceSizeBytes)], slices[0].Data.Concat(slices[1].Data));
@@ -121,22 +125,6 @@ namespace Efr32Drivers.Tests
         {
             var msc = bench.Driver.SiuEFx32Parameters.MscBaseAddress;
             return (bench.Chip.ReadWord(msc + 0x10), bench.Chip.ReadWord(msc + 0x14), bench.Chip.ReadWord(msc + 0x0C));
-        }
-
-        private class Slice : IMultiSlice
-        {
-            public Slice(MemoryRegionV4 region, long index)
-            {
-                SliceOffset = region.MemoryMapOffset / region.SliceSizeBytes + index;
-                Length = region.SliceSizeBytes;
-                Data = new byte[Length];
-            }
-
-            public long SliceOffset { get; }
-
-            public long Length { get; }
-
-            public byte[] Data { get; }
         }
     }
 }
