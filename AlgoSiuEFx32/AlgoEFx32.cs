@@ -294,9 +294,9 @@ namespace AlgoSiuEFx32
 
             // need to nudge the reset vector, bit processing procedure
             _params.AlgoSwdDesignSiuEFx32.SWD_Read32(SwdCommand.SWD_DP_CTRLSTAT_RD, ref version);
-            uint qwer = 0;
+            uint dhcsr = 0;
 
-            error |= _params.AlgoSwdDesignSiuEFx32.SWD_ReadMemSet(ref qwer,
+            error |= _params.AlgoSwdDesignSiuEFx32.SWD_ReadMemSet(ref dhcsr,
                 _params.NvicBaseAddress + SwdAddressOffset.DHCSR_ADDR_OFFSET, "HALT BIT");
 
 
@@ -484,7 +484,7 @@ namespace AlgoSiuEFx32
         /// </summary>
         public void Run()
         {
-            uint Address = 0;
+            uint mscStatus = 0;
 
             bool err;
 
@@ -495,16 +495,16 @@ namespace AlgoSiuEFx32
             err |= design.SWD_WriteMemSet(_params.MscBaseAddress + 0x10, 0x100);
             _params.AlgoSwdDesignSiuEFx32.SWD_Delay(0, 100000); // delay for erase
 
-            _params.AlgoSwdDesignSiuEFx32.SWD_ReadMemSet(ref Address, _params.MscBaseAddress + 0x1C, "MSC_STATUS");
+            _params.AlgoSwdDesignSiuEFx32.SWD_ReadMemSet(ref mscStatus, _params.MscBaseAddress + 0x1C, "MSC_STATUS");
             _params.AlgoSwdDesignSiuEFx32.SWD_WriteMemSet(_params.MscBaseAddress + 0x0C, 0x00);
 
-            if ((Address & _params.MscEraseStatusBitMask) != _params.MscEraseStatusValue)
+            if ((mscStatus & _params.MscEraseStatusBitMask) != _params.MscEraseStatusValue)
                 throw new ViperExceptions.ViperException(ErrorCodes.ChipEraseFailed,
-                    string.Format("Failed to erase Main Flash - MSC Status 0x{0:X8} ", Address));
+                    string.Format("Failed to erase Main Flash - MSC Status 0x{0:X8} ", mscStatus));
 
             if (_params.RegionEnableUserData)
             {
-                _params.AlgoSwdDesignSiuEFx32.SWD_ReadMemSet(ref Address,
+                _params.AlgoSwdDesignSiuEFx32.SWD_ReadMemSet(ref mscStatus,
                     _params.MscBaseAddress + 0x0C, "Lock Register", true);
                 _params.AlgoSwdDesignSiuEFx32.SWD_WriteMemSet(_params.MscBaseAddress + 0x0C,
                     0x001);
@@ -515,14 +515,14 @@ namespace AlgoSiuEFx32
                 err |= design.SWD_WriteMemSet(_params.MscBaseAddress + 0x10, 0x02);
                 _params.AlgoSwdDesignSiuEFx32.SWD_Delay(0, 100000); // delay for erase
 
-                _params.AlgoSwdDesignSiuEFx32.SWD_ReadMemSet(ref Address,
+                _params.AlgoSwdDesignSiuEFx32.SWD_ReadMemSet(ref mscStatus,
                     _params.MscBaseAddress + 0x1C, "MSC_STATUS");
                 _params.AlgoSwdDesignSiuEFx32.SWD_WriteMemSet(_params.MscBaseAddress + 0x0C,
                     0x00);
 
-                if ((Address & _params.MscEraseStatusBitMask) != _params.MscEraseStatusValue)
+                if ((mscStatus & _params.MscEraseStatusBitMask) != _params.MscEraseStatusValue)
                     throw new ViperExceptions.ViperException(ErrorCodes.ChipEraseFailed,
-                        string.Format("Failed to erase User Flash - MSC Status 0x{0:X8} ", Address));
+                        string.Format("Failed to erase User Flash - MSC Status 0x{0:X8} ", mscStatus));
             }
         }
 
@@ -882,7 +882,7 @@ namespace AlgoSiuEFx32
                 _memoryOffset = memoryMapOffset;
             }
 
-            #region Read my dear
+            #region Read
 
             /// <summary>
             /// Read Slices from flash 
@@ -983,7 +983,7 @@ namespace AlgoSiuEFx32
 
             #endregion
 
-            #region MisCodez
+            #region Miscellaneous
             /// <summary>
             /// validate the operation
             /// </summary>
@@ -1132,7 +1132,7 @@ namespace AlgoSiuEFx32
             #endregion
 
 
-            #region Private members need DOCS
+            #region Private members
 
             private SwdSiuEfx32Parameters _parms;
             private VhdlMB3_V03Api _api;

@@ -23,19 +23,19 @@ namespace AlgoSiuEFx32
 
         private readonly VhdlMB3_V03Api _api;
         private SwdSiuEfx32Parameters _params;
-        private AlgoEFx32Data _swdSiu32EFxData;
+        private AlgoEFx32Data _swdSiuEFx32Data;
 
 
-        public AlgoEFx32IdCheck(VhdlMB3_V03Api api, SwdSiuEfx32Parameters parameter, AlgoEFx32Data swdSiu32EFxData)
+        public AlgoEFx32IdCheck(VhdlMB3_V03Api api, SwdSiuEfx32Parameters parameter, AlgoEFx32Data swdSiuEFx32Data)
         {
             _api = api;
             _params = parameter;
-            _swdSiu32EFxData = swdSiu32EFxData;
+            _swdSiuEFx32Data = swdSiuEFx32Data;
         }
 
         public void Run()
         {
-            _swdSiu32EFxData.setAP(0);
+            _swdSiuEFx32Data.setAP(0);
             var rdata = (uint)0;
 
             MicroBlazeHandler.LoadByteCode(_params.AlgoSwdDesignSiuEFx32, _api);
@@ -54,7 +54,7 @@ namespace AlgoSiuEFx32
             //loop SWD connect like documentation and all other reference code to try to connect SWD
             for (byte i = 0; i <= 5; i++)
             {
-                if (!_swdSiu32EFxData.ConnectSwd())
+                if (!_swdSiuEFx32Data.ConnectSwd())
                     //we are connected drop out of loop and proceed with required Id check,
                     break;
                 if (i == 5)
@@ -65,7 +65,7 @@ namespace AlgoSiuEFx32
                 }
             }
 
-            var bAbortRegisterOperationSuccess = _swdSiu32EFxData.SetupAbortRegister();
+            var bAbortRegisterOperationSuccess = _swdSiuEFx32Data.SetupAbortRegister();
 
             //First access to MEM-AP after power-up will fail
             // per presentation at FaceToFace, 29-Nov-2019.
@@ -109,18 +109,18 @@ namespace AlgoSiuEFx32
             //Capture the unique id registers.  They are saved in the xml data file.
             _params.AlgoSwdDesignSiuEFx32.SWD_ReadMemSet(
                 ref rdata, _params.DiBaseAddress + 0x040, "DEV_UNIQUE_IDR 1");
-            _swdSiu32EFxData.Ref.UniqueOne = rdata;
+            _swdSiuEFx32Data.Ref.UniqueOne = rdata;
 
             _params.AlgoSwdDesignSiuEFx32.SWD_ReadMemSet(
                 ref rdata, _params.DiBaseAddress + 0x044, "DEV_UNIQUE_IDR 2");
-            _swdSiu32EFxData.Ref.UniqueTwo = rdata;
+            _swdSiuEFx32Data.Ref.UniqueTwo = rdata;
 
             _params.AlgoSwdDesignSiuEFx32.SWD_ReadMemSet(
                 ref rdata, _params.DiBaseAddress + 0x048, "DEV_UNIQUE_IDR 3");
-            _swdSiu32EFxData.Ref.UniqueThree = rdata;
+            _swdSiuEFx32Data.Ref.UniqueThree = rdata;
             _params.AlgoSwdDesignSiuEFx32.SWD_ReadMemSet(
                 ref rdata, _params.DiBaseAddress + 0x04C, "DEV_UNIQUE_IDR 4");
-            _swdSiu32EFxData.Ref.UniqueFour = rdata;
+            _swdSiuEFx32Data.Ref.UniqueFour = rdata;
 
             //register flushes
 

@@ -114,13 +114,13 @@ namespace AlgoSiuEFx32
             var uniqueId = AlgoSiuEFx32Data.FormatUniqueId(UniqueOne);
             var eui48 = AlgoSiuEFx32Data.FormatEui48(UniqueOne, UniqueTwo);
             var eui64 = AlgoSiuEFx32Data.FormatEui64(UniqueThree, UniqueFour);
-            var de4Data = new DeviceIdentityStrings<string, string, string>
+            var deviceInfo = new DeviceIdentityStrings<string, string, string>
             (
                 uniqueId,
                 eui48,
                 eui64
             );
-            var data = new DeviceInfoEnvelope<int, DeviceIdentityStrings<string, string, string>>(1, de4Data);
+            var data = new DeviceInfoEnvelope<int, DeviceIdentityStrings<string, string, string>>(1, deviceInfo);
 
             //Default Newtonsoft serialization for Viper codebase
             return JsonConvert.SerializeObject(data);
