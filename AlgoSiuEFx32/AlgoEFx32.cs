@@ -1041,7 +1041,7 @@ namespace AlgoSiuEFx32
                 _buffer = new byte[pageSize];
                 for (int i = 0; i < pageSize; i++)
                 {
-                    _buffer[i] = (byte)0xFF;
+                    _buffer[i] = 0xFF;
                 }
             }
 

@@ -36,7 +36,7 @@ namespace AlgoSiuEFx32
         public void Run()
         {
             _swdSiuEFx32Data.setAP(0);
-            var rdata = (uint)0;
+            uint rdata = 0;
 
             MicroBlazeHandler.LoadByteCode(_params.AlgoSwdDesignSiuEFx32, _api);
 
@@ -44,9 +44,9 @@ namespace AlgoSiuEFx32
             HandshakeWithMbCodeAtStartup();
 
             //power down
-            ((VhdlMB3Api)_api).MBWriteMemory(0x00000000, 0x00000004, false);
+            _api.MBWriteMemory(0x00000000, 0x00000004, false);
             //read it back to make sure the operation sent to MB completes
-            ((VhdlMB3Api)_api).MBReadMemory(0x00000000, false);
+            _api.MBReadMemory(0x00000000, false);
 
             //OK, give it some time to settle
             Thread.Sleep(10);
@@ -65,17 +65,17 @@ namespace AlgoSiuEFx32
                 }
             }
 
-            var bAbortRegisterOperationSuccess = _swdSiuEFx32Data.SetupAbortRegister();
+            _swdSiuEFx32Data.SetupAbortRegister();
 
             //First access to MEM-AP after power-up will fail
             // per presentation at FaceToFace, 29-Nov-2019.
             _params.AlgoSwdDesignSiuEFx32.SWD_Write32(SwdCommand.SWD_DP_SELECT_WR, _params.ApSelectInitVal | 0x0);
             _params.AlgoSwdDesignSiuEFx32.SWD_Write32(SwdCommand.SWD_AP_CSW_WR,
-                (uint)(_params.ApCswInitValue | SwdRegisterBits.SWD_AP_CSW_32BIT));
+                _params.ApCswInitValue | SwdRegisterBits.SWD_AP_CSW_32BIT);
 
             //check our connected part is the one we think it should be
-            _params.AlgoSwdDesignSiuEFx32.SWD_Write32(SwdCommand.SWD_DP_SELECT_WR, (uint)(_params.ApSelectInitVal | 0x000000F0));
-            var ivalue = bAbortRegisterOperationSuccess | _params.AlgoSwdDesignSiuEFx32.SWD_Read32(SwdCommand.SWD_AP_IDR_RD, ref rdata);
+            _params.AlgoSwdDesignSiuEFx32.SWD_Write32(SwdCommand.SWD_DP_SELECT_WR, _params.ApSelectInitVal | 0x000000F0);
+            _params.AlgoSwdDesignSiuEFx32.SWD_Read32(SwdCommand.SWD_AP_IDR_RD, ref rdata);
             _params.AlgoSwdDesignSiuEFx32.SWD_Read32(SwdCommand.SWD_DP_RDBUFF_RD, ref rdata);
 
             if (rdata != _params.AP_ID)
@@ -88,7 +88,7 @@ namespace AlgoSiuEFx32
 
             _params.AlgoSwdDesignSiuEFx32.SWD_Write32(SwdCommand.SWD_DP_SELECT_WR, _params.ApSelectInitVal | 0x0);
             _params.AlgoSwdDesignSiuEFx32.SWD_Write32(SwdCommand.SWD_AP_CSW_WR,
-                (uint)(_params.ApCswInitValue | SwdRegisterBits.SWD_AP_CSW_32BIT));
+                _params.ApCswInitValue | SwdRegisterBits.SWD_AP_CSW_32BIT);
 
             // Let's setup the NVIC and find out whether we have a CortexM33, M3, M0+
             _params.AlgoSwdDesignSiuEFx32.SWD_ReadMemSet(ref rdata,
@@ -125,9 +125,9 @@ namespace AlgoSiuEFx32
             //register flushes
 
             _params.AlgoSwdDesignSiuEFx32.SWD_Write32(SwdCommand.SWD_DP_SELECT_WR,
-                (uint)(_params.ApSelectInitVal | 0x0)); // for ap read or write
+                _params.ApSelectInitVal | 0x0); // for ap read or write
             _params.AlgoSwdDesignSiuEFx32.SWD_Write32(SwdCommand.SWD_AP_CSW_WR,
-                (uint)(_params.ApCswInitValue | SwdRegisterBits.SWD_AP_CSW_32BIT));
+                _params.ApCswInitValue | SwdRegisterBits.SWD_AP_CSW_32BIT);
 
             if ((_params.DeviceInfoPart & DI_PART_MASK) != (devInfoPart & DI_PART_MASK))
             {
@@ -145,10 +145,10 @@ namespace AlgoSiuEFx32
         private void HandshakeWithMbCodeAtStartup()
         {
             //verify that the stage1 test code is running
-            var readBackData = ((VhdlMB3Api)_api).MBReadMemory(0x10, false); //MB magic
+            var readBackData = _api.MBReadMemory(0x10, false); //MB magic
             for (var idx = 0; idx < 10; idx++)
             {
-                readBackData = ((VhdlMB3Api)_api).MBReadMemory(0x0, false);
+                readBackData = _api.MBReadMemory(0x0, false);
                 if (readBackData == 0x120055AA)
                 {
                     break;
@@ -161,12 +161,12 @@ namespace AlgoSiuEFx32
             }
 
             //then say hello to it
-            ((VhdlMB3Api)_api).MBWriteMemory(0xF, 4, false);
+            _api.MBWriteMemory(0xF, 4, false);
 
             //then see it back with a hello message
             for (var idx = 0; idx < 10; idx++)
             {
-                readBackData = ((VhdlMB3Api)_api).MBReadMemory(0x0, false);
+                readBackData = _api.MBReadMemory(0x0, false);
                 if (readBackData == 0x6700AA55)
                 {
                     break;

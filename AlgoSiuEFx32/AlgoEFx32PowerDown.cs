@@ -21,10 +21,10 @@ namespace AlgoSiuEFx32
 
         public void Run()
         {
-            ((VhdlMB3Api)_api).SetPin("EX10", false);
+            _api.SetPin("EX10", false);
             _api.MBControl(MBControlE.MB_RESET, false);
-            ((VhdlMB3Api)_api).VccPowerDown();
-            ((VhdlMB3Api)_api).VioPowerDown();
+            _api.VccPowerDown();
+            _api.VioPowerDown();
         }
 
         public bool Validate(System.Collections.ObjectModel.Collection<DriverValidationError> errors)

@@ -44,14 +44,14 @@ namespace AlgoSiuEFx32
 
         public void Run()
         {
-            ((VhdlMB3Api)_api).SetPin("EX5", false);
-            ((VhdlMB3Api)_api).SetPin("EX10", false);
-            ((VhdlMB3Api)_api).SetPin("EX9", false);
-            ((VhdlMB3Api)_api).SetPin("EX17", false);
+            _api.SetPin("EX5", false);
+            _api.SetPin("EX10", false);
+            _api.SetPin("EX9", false);
+            _api.SetPin("EX17", false);
 
             _api.MBControl(MBControlE.MB_RESET, true);
-            ((VhdlMB3Api)_api).VccPowerUp(VccVoltage);
-            ((VhdlMB3Api)_api).VioPowerUp(VioVoltage);
+            _api.VccPowerUp(VccVoltage);
+            _api.VioPowerUp(VioVoltage);
         }
 
         public bool Validate(System.Collections.ObjectModel.Collection<DriverValidationError> errors)
@@ -80,7 +80,7 @@ namespace AlgoSiuEFx32
 
         public Boolean RunSerial { get { return false; } }
 
-        public virtual Boolean Test(System.Collections.ObjectModel.Collection<DataIO.Viper.DriverInterface.Driver.DriverValidationError> errors)
+        public virtual Boolean Test(System.Collections.ObjectModel.Collection<DriverValidationError> errors)
         {
             return false;
         }
