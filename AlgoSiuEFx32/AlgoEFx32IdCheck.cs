@@ -8,6 +8,7 @@ using AlgoSwd;
 using DataIO.Logger;
 using DataIO.Viper.DriverInterface.Driver;
 using ViperExceptions;
+using MbRegister = AlgoSwdDesignSiLabEFx32.AlgoSwdDesignSiuEFx32.MbRegister;
 
 namespace AlgoSiuEFx32
 {
@@ -44,9 +45,9 @@ namespace AlgoSiuEFx32
             HandshakeWithMbCodeAtStartup();
 
             //power down
-            _api.MBWriteMemory(0x00000000, 0x00000004, false);
+            _api.MBWriteMemory(0x00000000, MbRegister.MB_COMMAND_WORD, false);
             //read it back to make sure the operation sent to MB completes
-            _api.MBReadMemory(0x00000000, false);
+            _api.MBReadMemory(MbRegister.MB_STATUS_WORD, false);
 
             //OK, give it some time to settle
             Thread.Sleep(10);
@@ -145,35 +146,35 @@ namespace AlgoSiuEFx32
         private void HandshakeWithMbCodeAtStartup()
         {
             //verify that the stage1 test code is running
-            var readBackData = _api.MBReadMemory(0x10, false); //MB magic
+            var readBackData = _api.MBReadMemory(MbRegister.MB_DATA, false); //MB magic
             for (var idx = 0; idx < 10; idx++)
             {
-                readBackData = _api.MBReadMemory(0x0, false);
-                if (readBackData == 0x120055AA)
+                readBackData = _api.MBReadMemory(MbRegister.MB_STATUS_WORD, false);
+                if (readBackData == MbRegister.HS_CODE1)
                 {
                     break;
                 }
             }
 
-            if (readBackData != 0x120055AA)
+            if (readBackData != MbRegister.HS_CODE1)
             {
                 throw new ViperException(ErrorCodes.UnexpectedError, " MB - ByteCode did not start up. ");
             }
 
             //then say hello to it
-            _api.MBWriteMemory(0xF, 4, false);
+            _api.MBWriteMemory(0xF, MbRegister.MB_COMMAND_WORD, false);
 
             //then see it back with a hello message
             for (var idx = 0; idx < 10; idx++)
             {
-                readBackData = _api.MBReadMemory(0x0, false);
-                if (readBackData == 0x6700AA55)
+                readBackData = _api.MBReadMemory(MbRegister.MB_STATUS_WORD, false);
+                if (readBackData == MbRegister.HS_CODE2)
                 {
                     break;
                 }
             }
 
-            if (readBackData != 0x6700AA55)
+            if (readBackData != MbRegister.HS_CODE2)
             {
                 throw new ViperException(ErrorCodes.UnexpectedError, " MB - ByteCode did not react to first initial handshake. ");
             }

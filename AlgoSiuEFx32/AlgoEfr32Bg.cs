@@ -144,9 +144,9 @@ namespace AlgoSiuEFx32
                 queue.Enqueue(new DriverOperation(DriverOperationType.RunVerb, this.PreRegionOperations[0]));
                 // Erase
                 var jobBceProcessId = Convert.ToInt32(JobBceProcessEnum);
-                if (jobBceProcessId == 4 ||
-                    jobBceProcessId == 3 ||
-                    jobBceProcessId == 1)
+                if (jobBceProcessId == (int)JobBceProcessErase.BlankCheckEraseCheck ||
+                    jobBceProcessId == (int)JobBceProcessErase.BlankCheckErase ||
+                    jobBceProcessId == (int)JobBceProcessErase.EraseCheck)
                 {
                     queue.Enqueue(new DriverOperation(DriverOperationType.Erase, this.EraseOperation));
                 }
@@ -156,11 +156,11 @@ namespace AlgoSiuEFx32
                 {
                     switch (processId)
                     {
-                        case 0:  // jobProcess.eProgramAndVerify
+                        case (int)JobProcessRegion.MassErase:  // jobProcess.eProgramAndVerify
                             queue.Enqueue(new DriverOperation(DriverOperationType.StartRegion, null, new[] { 0 }));
                             queue.Enqueue(new DriverOperation(DriverOperationType.EndRegion, null, new[] { 0 }));
                             break;
-                        case 1: // jobProcess.eVerify
+                        case (int)JobProcessRegion.BlankCheck: // jobProcess.eVerify
                             queue.Enqueue(new DriverOperation(DriverOperationType.EndRegion, null, new[] { 0 }));
                             break;
                     }
@@ -171,11 +171,11 @@ namespace AlgoSiuEFx32
                 {
                     switch (processId)
                     {
-                        case 0:  // jobProcess.eProgramAndVerify
+                        case (int)JobProcessRegion.MassErase:  // jobProcess.eProgramAndVerify
                             queue.Enqueue(new DriverOperation(DriverOperationType.StartRegion, null, new[] { 1 }));
                             queue.Enqueue(new DriverOperation(DriverOperationType.EndRegion, null, new[] { 1 }));
                             break;
-                        case 1: // jobProcess.eVerify
+                        case (int)JobProcessRegion.BlankCheck: // jobProcess.eVerify
                             queue.Enqueue(new DriverOperation(DriverOperationType.EndRegion, null, new[] { 1 }));
                             break;
                     }
