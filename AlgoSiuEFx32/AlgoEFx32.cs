@@ -579,7 +579,7 @@ namespace AlgoSiuEFx32
     }
 
     /// <summary>
-    /// Memory Region to handle the nitty gritty of \bVHDL_MB3_V03\b MCU flash operations.
+    /// Memory Region to handle the nitty gritty of VHDL_MB3_V03 MCU flash operations.
     /// </summary>
     public class AlgoEFx32Flash : MemoryRegionV4
     {
